@@ -213,7 +213,7 @@ namespace EvdaZa
                 string downloadUrl = _downloadUrl;
                 if (_pricing == "paid")
                 {
-                    string info = DescargarTexto("https://launcher-store.example/api/launcher/info/" + Uri.EscapeDataString(_appId) + "?licencia=" + Uri.EscapeDataString(licencia));
+                    string info = DescargarTexto((_site == "" ? "https://launcher-store.example" : _site.TrimEnd('/')) + "/api/launcher/info/" + Uri.EscapeDataString(_appId) + "?licencia=" + Uri.EscapeDataString(licencia));
                     var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
                     var o = ser.Deserialize<Dictionary<string, object>>(info);
                     if (o == null) throw new Exception("No pude validar la licencia.");
