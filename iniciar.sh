@@ -14,7 +14,8 @@ cp out/AppEjemplo/AppEjemplo.exe "$app/"
 cp out/AppEjemplo/AppEjemplo.exe "$app/dependencias/"
 (cd "$app" && zip -qr "$tienda/${url##*/}" .)
 mono out/Tienda/Tienda.exe "$puerto" "$tienda" &
-trap 'kill $!' EXIT
+pid_tienda=$!
+trap 'kill $pid_tienda' EXIT
 cp out/src/EvdaZa.exe src/launcher.json "$launcher/"
 echo "Launcher en $launcher; la app se instala en ${XDG_DATA_HOME:-$HOME/.local/share}/WendigoApps"
 PATH="$PWD/stubs:$PATH" && cd "$launcher" && mono EvdaZa.exe
