@@ -25,9 +25,8 @@ namespace Tienda
             while (true)
             {
                 HttpListenerContext ctx = http.GetContext();
-                try { Atender(ctx, carpeta); }
-                catch (Exception ex) { Console.Error.WriteLine(ex.Message); ctx.Response.StatusCode = 500; }
-                ctx.Response.Close();
+                try { Atender(ctx, carpeta); ctx.Response.Close(); }
+                catch (Exception ex) { Console.Error.WriteLine(ex.Message); ctx.Response.Abort(); }
             }
         }
 
