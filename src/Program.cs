@@ -311,10 +311,10 @@ namespace EvdaZa
                 var psi = new ProcessStartInfo(archivo, args) { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };
                 using (Process p = Process.Start(psi))
                 {
-                    if (esperar && p != null) p.WaitForExit(180000);
+                    if (esperar && p != null && !p.WaitForExit(180000)) throw new Exception("no terminó en 3 minutos.");
                 }
             }
-            catch { }
+            catch (Exception ex) { throw new Exception("No pude instalar " + Path.GetFileName(archivo) + ": " + ex.Message); }
         }
 
         string BuscarExe()
@@ -325,6 +325,7 @@ namespace EvdaZa
             {
                 string nombre = Path.GetFileName(exe);
                 if (string.Equals(nombre, "EvdaZa.exe", StringComparison.OrdinalIgnoreCase)) continue;
+                if (exe.StartsWith(Path.Combine(_appDir, "dependencias") + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
                 long n = new FileInfo(exe).Length;
                 if (n > tam) { tam = n; principal = exe; }
             }

@@ -155,7 +155,8 @@ namespace Tests
         [Test]
         public void InstalaGratisAbreLaAppYSeCierra()
         {
-            string zip = CrearZip("app.zip", "AppEjemplo.exe", "dependencias/AppEjemplo.exe");
+            File.WriteAllBytes(Path.Combine(Dir, "Grande.exe"), File.ReadAllBytes(Path.Combine(Dir, "AppEjemplo.exe")).Concat(new byte[100000]).ToArray());
+            string zip = CrearZip("app.zip", "AppEjemplo.exe", "dependencias/Grande.exe");
             var f = Abrir("free", Sha256(zip), _web + "/app.zip");
             ((Button)Con(f, "Instalar")).PerformClick();
             Esperar(() => f.IsDisposed);
