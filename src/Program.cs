@@ -81,7 +81,7 @@ namespace EvdaZa
             barra.Controls.Add(_logo);
 
             _title = new Label { Text = "WENDIGO  ·  " + _appName, Left = 64, Top = 15, AutoSize = true,
-                Font = new Font("Segoe UI", 13, FontStyle.Bold), ForeColor = Color.FromArgb(255, 255, 255) };
+                Font = new Font("Segoe UI", 13, FontStyle.Bold), ForeColor = Color.White };
             barra.Controls.Add(_title);
 
             _close = new Button { Text = "×", Width = 38, Height = 32, Left = ClientSize.Width - 50, Top = 10,
