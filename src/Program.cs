@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using System.Windows.Forms.VisualStyles;
 
 namespace EvdaZa
 {
@@ -115,7 +114,7 @@ namespace EvdaZa
             _track.Controls.Add(_bar);
 
             _percent = new Label { Text = "0%", Left = 26, Top = 160, Width = 530, Height = 22,
-                TextAlign = System.Drawing.ContentAlignment.TopRight, Font = new Font("Segoe UI", 9), ForeColor = Color.FromArgb(160, 150, 165) };
+                TextAlign = ContentAlignment.TopRight, Font = new Font("Segoe UI", 9), ForeColor = Color.FromArgb(160, 150, 165) };
             card.Controls.Add(_percent);
 
             _licenciaLabel = new Label { Text = "Pega tu licencia de compra:", Left = 26, Top = 190, Width = 530, AutoSize = true,
