@@ -353,8 +353,7 @@ namespace EvdaZa
         {
             try
             {
-                string dir = _baseDir;
-                string cmd = "/c ping 127.0.0.1 -n 3 >nul & del /q \"" + Path.Combine(dir, "EvdaZa.exe") + "\" 2>nul & del /q \"" + Path.Combine(dir, "launcher.json") + "\" 2>nul & del /q \"" + Path.Combine(dir, "icon.ico") + "\" 2>nul & rmdir \"" + dir + "\" 2>nul";
+                string cmd = "/c ping 127.0.0.1 -n 3 >nul & del /q \"" + Path.Combine(_baseDir, "EvdaZa.exe") + "\" 2>nul & del /q \"" + Path.Combine(_baseDir, "launcher.json") + "\" 2>nul & del /q \"" + Path.Combine(_baseDir, "icon.ico") + "\" 2>nul & rmdir \"" + _baseDir + "\" 2>nul";
                 Process.Start(new ProcessStartInfo("cmd.exe", cmd) { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
             }
             catch { }
